@@ -136,13 +136,13 @@ namespace EDLGenerator
                                 sysTime = sysTime / 24.0 * 23.976;
 
                             // Each value is split into whole hours, minutes and seconds, and the
-                            // fractional second is scaled by 24 to get the frame. For example,
-                            // 3725.5 s becomes 01:02:05:12.
+                            // fractional second is scaled by the rounded framerate (24 at 23.98) to
+                            // get the frame. For example, at 24 fps 3725.5 s becomes 01:02:05:12.
                             timecodes.Add(new TimeCode(
                                 (int)Math.Floor(sysTime / 3600.0), // hours
                                 (int)Math.Floor((sysTime % 3600.0) / 60.0), // minutes
                                 (int)Math.Floor(sysTime % 60), // seconds
-                                (int)((sysTime - Math.Floor(sysTime)) * 24), // frames
+                                (int)((sysTime - Math.Floor(sysTime)) * Math.Round(framerate)), // frames
                                 framerate));
                         }
                     }

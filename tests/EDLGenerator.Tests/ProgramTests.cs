@@ -77,7 +77,8 @@ namespace EDLGenerator.Tests
         }
 
         [Theory]
-        [InlineData("23.976", "3725.250000", "01:02:01:12")]
+        [InlineData("23.976", "41.000000", "00:00:40:23")]
+        [InlineData("25", "3.960000", "00:00:03:24")]
         public void FramerateSetsTimecode(string framerate, string time, string timecode)
         {
             var (edl, _) = Convert(framerate, Frame(time));
