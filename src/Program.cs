@@ -103,7 +103,7 @@ namespace EDLGenerator
                 return;
             }
 
-            var framerate = double.Parse(args[1]);
+            var framerate = double.Parse(args[1], CultureInfo.InvariantCulture);
             var timecodes = new List<TimeCode>();
             using (var sr = new StreamReader(args[0]))
             {
