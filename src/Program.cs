@@ -166,7 +166,7 @@ namespace EDLGenerator
                 
                 // The first edit starts at 00:00:00:00, and each later edit starts where the
                 // previous scene change ended. This makes the edits contiguous and in input order.
-                var lastTimcode = new TimeCode(0, 0, 0, 0, framerate);
+                var lastTimecode = new TimeCode(0, 0, 0, 0, framerate);
                 var n = 1;
                 foreach (var timecode in timecodes)
                 {
@@ -180,14 +180,14 @@ namespace EDLGenerator
                     ed.TransitionDurationInFrames = 0;
                     // Source and record ranges are identical, so the timeline position mirrors the
                     // position in the source movie.
-                    ed.SourceIn = lastTimcode;
+                    ed.SourceIn = lastTimecode;
                     ed.SourceOut = timecode;
-                    ed.RecordIn = lastTimcode;
+                    ed.RecordIn = lastTimecode;
                     ed.RecordOut = timecode;
                     ed.Clipname = args[2];
                     sw.WriteLine(ed.ToString());
                     sw.WriteLine();
-                    lastTimcode = timecode;
+                    lastTimecode = timecode;
                 }
             }
         }
