@@ -129,20 +129,20 @@ namespace EDLGenerator
                         {
                             // The invariant culture is used because the probe output always writes
                             // a '.' decimal separator, whatever the machine locale is.
-                            var sysTime = double.Parse(dict["pkt_pts_time"], CultureInfo.InvariantCulture);
+                            var ptsTime = double.Parse(dict["pkt_pts_time"], CultureInfo.InvariantCulture);
 
                             // If 23.98, convert to ticks correctly.
                             if (framerate < 24.0 && framerate >= 23.9)
-                                sysTime = sysTime / 24.0 * 23.976;
+                                ptsTime = ptsTime / 24.0 * 23.976;
 
                             // Each value is split into whole hours, minutes and seconds, and the
                             // fractional second is scaled by the rounded framerate (24 at 23.98) to
                             // get the frame. For example, at 24 fps 3725.5 s becomes 01:02:05:12.
                             timecodes.Add(new TimeCode(
-                                (int)Math.Floor(sysTime / 3600.0), // hours
-                                (int)Math.Floor((sysTime % 3600.0) / 60.0), // minutes
-                                (int)Math.Floor(sysTime % 60), // seconds
-                                (int)((sysTime - Math.Floor(sysTime)) * Math.Round(framerate)), // frames
+                                (int)Math.Floor(ptsTime / 3600.0), // hours
+                                (int)Math.Floor((ptsTime % 3600.0) / 60.0), // minutes
+                                (int)Math.Floor(ptsTime % 60), // seconds
+                                (int)((ptsTime - Math.Floor(ptsTime)) * Math.Round(framerate)), // frames
                                 framerate));
                         }
                     }
