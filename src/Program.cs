@@ -113,9 +113,8 @@ namespace EDLGenerator
                 {
                     try
                     {
-                        var values = line.Split('|');
                         var dict = new Dictionary<string, string>();
-                        foreach (var val in values)
+                        foreach (var val in line.Split('|'))
                         {
                             var keyAndValue = val.Split('=');
                             // A field without '=' or a repeated key throws here. The catch below
